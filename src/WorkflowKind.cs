@@ -1,0 +1,7 @@
+namespace FlowText.Win;
+
+public enum WorkflowKind
+{
+    Transcription,
+    TextImprover
+}
