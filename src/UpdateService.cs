@@ -11,7 +11,8 @@ namespace FlowText.Win;
 /// </summary>
 public static class UpdateService
 {
-    private const string BaseUrl = "https://lizenz.example/flowtext";
+    private static readonly string BaseUrl =
+        Environment.GetEnvironmentVariable("FLOWTEXT_UPDATE_URL") ?? "https://lizenz.example/flowtext";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(5) };
 
     public static string CurrentVersion =>
@@ -79,7 +80,7 @@ public static class UpdateService
     {
         int[] Parse(string s) => s
             .TrimStart('v', 'V')
-            .Split('.', StringSplitOptions.None)
+            .Split('.')
             .Select(p => int.TryParse(p, out var n) ? n : 0).ToArray();
         var a = Parse(remote);
         var b = Parse(local);
@@ -95,7 +96,7 @@ public static class UpdateService
     private static void RunSetupAndRelaunch(string setupPath)
     {
         var appExe = Path.Combine(AppContext.BaseDirectory, "FlowText.exe");
-        var pid = Environment.ProcessId;
+        var pid = Process.GetCurrentProcess().Id;
         var script = Path.Combine(Path.GetTempPath(), $"flowtext-setup-{pid}.cmd");
         File.WriteAllText(script,
             $"@echo off\r\n" +
@@ -113,7 +114,7 @@ public static class UpdateService
     private static void SwapAndRelaunch(string newDir)
     {
         var appDir = AppContext.BaseDirectory.TrimEnd('\\');
-        var pid = Environment.ProcessId;
+        var pid = Process.GetCurrentProcess().Id;
         var script = Path.Combine(Path.GetTempPath(), $"flowtext-swap-{pid}.cmd");
         File.WriteAllText(script,
             $"@echo off\r\n" +
